@@ -83,6 +83,7 @@ namespace EnmascaradorService
                                                 };
                                             enmascaraDatosCommand.Parameters.AddRange(enmascaraDatosParameters);
                                             SQLConnection.Open();
+                                            enmascaraDatosCommand.ExecuteNonQuery();
 
                                             SQLConnection.Close();
 
