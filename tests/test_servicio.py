@@ -33,7 +33,7 @@ def test_estado_distinto_de_1_no_toca_archivo_ni_tabla(iniciar, sqlserver, tmp_p
 
 
 def test_error_del_procedimiento_deja_estado_2_y_su_mensaje_en_el_log(iniciar, sqlserver, tmp_path):
-    conexion, archivo = sqlserver
+    conexion, _ = sqlserver
     iniciar('1|%s|Nope|Nombre' % conexion)
     assert esperar(lambda: 'no such table: Nope' in log(tmp_path))
     assert (tmp_path / 'intercambiador.txt').read_text() == '2|%s|Nope|Nombre\n' % conexion
