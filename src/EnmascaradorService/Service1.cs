@@ -63,14 +63,11 @@ namespace EnmascaradorService
                         try
                         {
                             // CONSTRUCCIÓN DE "SQLCONNECTION"
-                            SqlConnection conn = null;
                             if (status == "1")
                             {
                                 Log.WriteLog("\t\t PROCESO INICIADO : [TABLA] = " + tableName + ", [PARAMETROS] = " + columnNames);
                                 if (writeToFile(filePath, "2" + "|" + lineSplitted[1] + "|" + lineSplitted[2] + "|" + lineSplitted[3]))
                                 {
-                                    conn = new SqlConnection(actualConexion);
-
                                     using (SqlConnection SQLConnection = new SqlConnection(actualConexion))
                                     using (SqlCommand enmascaraDatosCommand = new SqlCommand(enmascaraDatosSP, SQLConnection))
                                     {
